@@ -93,6 +93,7 @@ void CreateVolumeFromOneOrMoreResult(uint16_t *exportToFileName, List *packedBou
             ok = 0;
             error(errors, "Unknown length unit '%s': use m, cm or mm.", unit, NULL);
         }
+        for (int j = 0; j < 6; j++) box[j] *= scale;
     }
 
     Sample *samples = NULL;
@@ -131,8 +132,8 @@ void CreateVolumeFromOneOrMoreResult(uint16_t *exportToFileName, List *packedBou
             int inside = ok;
             for (int k = 0; inside && k < 3 && boxed; k++) {
                 double along = 0;
-                for (int j = 0; j < 3; j++) along += (s->number[j] - box[j] * scale) * box[6 + 3 * k + j];
-                inside = fabs(along) <= box[3 + k] * scale;
+                for (int j = 0; j < 3; j++) along += (s->number[j] - box[j]) * box[6 + 3 * k + j];
+                inside = fabs(along) <= box[3 + k];
             }
             if (!inside) continue;
             if (!counted++) {
