@@ -16,15 +16,24 @@ typedef struct List { const struct { void *queryInterface, *addRef, *release;
     int32_t (*getEnumerator)(struct List *, Enum **); int32_t (*add)(struct List *, VARIANT); } *v; } List;
 enum { VT_I4 = 3, VT_R8 = 5, VT_BSTR = 8, VT_UI4 = 19 };
 
+/* Converts inBytes of text between encodings into out; returns the bytes written. */
+static size_t convert(const char *to, const char *from, const void *in, size_t inBytes, void *out, size_t room)
+{
+    char *source = (char *)in, *target = out;
+    size_t left = room;
+    iconv_t cd = iconv_open(to, from);
+    iconv(cd, &source, &inBytes, &target, &left);
+    iconv_close(cd);
+    return room - left;
+}
+
 /* BSTR (UTF-16 after a uint32 byte length) to UTF-8; NULL stays NULL. */
 static char *text(uint16_t *bstr)
 {
     if (!bstr) return NULL;
-    size_t in = ((uint32_t *)bstr)[-1], left = in * 2;
-    char *out = calloc(left + 1, 1), *from = (char *)bstr, *to = out;
-    iconv_t cd = iconv_open("UTF-8", "UTF-16LE");
-    iconv(cd, &from, &in, &to, &left);
-    iconv_close(cd);
+    uint32_t bytes = ((uint32_t *)bstr)[-1];
+    char *out = calloc(bytes * 2 + 1, 1);
+    convert("UTF-8", "UTF-16LE", bstr, bytes, out, bytes * 2);
     return out;
 }
 
@@ -33,14 +42,9 @@ static void add(List *list, uint16_t vt, double number, const char *string)
     VARIANT v = { vt };
     uint32_t *bstr = NULL;
     if (vt == VT_BSTR) {
-        size_t in = strlen(string), room = in * 2, left = room;
-        char *from = (char *)string, *to;
+        size_t room = strlen(string) * 2;
         bstr = calloc(room + 6, 1);
-        to = (char *)(bstr + 1);
-        iconv_t cd = iconv_open("UTF-16LE", "UTF-8");
-        iconv(cd, &from, &in, &to, &left);
-        iconv_close(cd);
-        bstr[0] = room - left;
+        bstr[0] = convert("UTF-16LE", "UTF-8", string, strlen(string), bstr + 1, room);
         v.s = (uint16_t *)(bstr + 1);
     } else if (vt == VT_R8) {
         v.d = number;
