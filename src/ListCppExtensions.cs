@@ -16,14 +16,14 @@ namespace Melmedex.Study.Proxies.Polyflow.Evaluator.Interop
             {
                 while (en.MoveNext())
                 {
-                    yield return (T)(object)en.Current;
+                    yield return (T)en.Current;
                 }
             }
             finally
             {
                 // The enumerator is disposed only when it implements IDisposable, and this still
                 // runs when the caller stops iterating early.
-                var disposable = (object)en as IDisposable;
+                var disposable = en as IDisposable;
                 if (disposable != null)
                 {
                     disposable.Dispose();
