@@ -167,11 +167,9 @@ namespace Melmedex.Study.Proxies.Polyflow.Evaluator.Interop
             var maxs = Chunk(packedMaxs_cpp, numComponents_cpp);
 
             // Indexing assumes every parallel list holds at least as many entries as ids.
-            var output = ((IEnumerable<uint>)ids_cpp)
+            return ids_cpp
                 .Select((id, index) => new OutVariableData(outVariableList_cpp[index], outQuantityList_cpp[index], id, units_cpp[index], mins[index], maxs[index]))
                 .ToList();
-
-            return output;
         }
 
         /// <summary>
